@@ -1,8 +1,6 @@
 using BepInEx;
 using HarmonyLib;
-using Jotunn.Configs;
 using Jotunn.Entities;
-using Jotunn.Extensions;
 using Jotunn.Managers;
 using System.Collections.Generic;
 using System.IO;
@@ -10,7 +8,6 @@ using System.Linq;
 using System.Reflection;
 using UnityEngine;
 using Jotunn.Utils;
-using UnityEngine.EventSystems;
 
 namespace Transmog
 {
@@ -149,17 +146,17 @@ namespace Transmog
             TransmogItems = new Dictionary<ItemCategory, TransmogItem>()
             {
                 { ItemCategory.HELMET, 
-                    new (Localization.TryTranslate("$transmog_category_helmet"), ItemDrop.ItemData.ItemType.Helmet) },
+                    new (Localization.TryTranslate("$transmog_category_helmet"), ItemDrop.ItemData.ItemType.Helmet, canBeHidden: true) },
                 { ItemCategory.CHEST, 
-                    new (Localization.TryTranslate("$transmog_category_chest"), ItemDrop.ItemData.ItemType.Chest) },
+                    new (Localization.TryTranslate("$transmog_category_chest"), ItemDrop.ItemData.ItemType.Chest, canBeHidden: true) },
                 { ItemCategory.LEGS, 
-                    new (Localization.TryTranslate("$transmog_category_legs"), ItemDrop.ItemData.ItemType.Legs) },
+                    new (Localization.TryTranslate("$transmog_category_legs"), ItemDrop.ItemData.ItemType.Legs, canBeHidden: true) },
                 { ItemCategory.SHOULDER, 
-                    new (Localization.TryTranslate("$transmog_category_shoulder"), ItemDrop.ItemData.ItemType.Shoulder) },
+                    new (Localization.TryTranslate("$transmog_category_shoulder"), ItemDrop.ItemData.ItemType.Shoulder, canBeHidden: true) },
                 { ItemCategory.UTILITY, 
-                    new (Localization.TryTranslate("$transmog_category_utility"), ItemDrop.ItemData.ItemType.Utility) },
+                    new (Localization.TryTranslate("$transmog_category_utility"), ItemDrop.ItemData.ItemType.Utility, canBeHidden: true) },
                 { ItemCategory.TRINKET, 
-                    new (Localization.TryTranslate("$transmog_category_trinket"), ItemDrop.ItemData.ItemType.Trinket) },
+                    new (Localization.TryTranslate("$transmog_category_trinket"), ItemDrop.ItemData.ItemType.Trinket, canBeHidden: true) },
             };
 
             if (Configs.EnableWeaponTransmog.Value)
