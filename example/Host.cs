@@ -143,7 +143,8 @@ public static class Host
 
     /// <summary>Changes a setting of the plug-in, as a configuration manager does.</summary>
     public static void Set(string setting, string value) =>
-        ((BepInEx.Configuration.ConfigEntryBase)typeof(Configs).GetField(setting).GetValue(null)).SetSerializedValue(value);
+        ((BepInEx.Configuration.ConfigEntryBase)(typeof(Configs).GetField(setting) ?? throw new ArgumentException($"No setting named {setting}.")).GetValue(null))
+            .SetSerializedValue(value);
 
     /// <summary>The local player dies and its ragdoll is dressed.</summary>
     public static void Die()
