@@ -176,7 +176,7 @@ namespace Transmog
 
             // The frame is parented to Panel, not to the parent argument, so Panel must already
             // exist when this is called.
-            image.transform.SetParent(Panel.transform);
+            image.transform.SetParent(Panel.transform, false);
             // The position is applied after parenting so it is measured against the panel's
             // anchors.
             imageRectTransform.anchoredPosition = position;

@@ -112,7 +112,10 @@ namespace UnityEngine
         /// <summary>The children in the order they were parented.</summary>
         public readonly List<Transform> children = new();
 
-        public void SetParent(Transform newParent)
+        public void SetParent(Transform newParent) => SetParent(newParent, true);
+
+        /// <summary>The stand-in keeps no world position or scale, so worldPositionStays changes nothing.</summary>
+        public void SetParent(Transform newParent, bool worldPositionStays)
         {
             parent?.children.Remove(this);
             parent = newParent;
