@@ -715,7 +715,7 @@ namespace Transmog
         }
 
         [HarmonyPatch(typeof(InventoryGui), nameof(InventoryGui.Hide))]
-        public static class InventoryGui_Show_Patch
+        public static class InventoryGui_Hide_Patch
         {
             public static void Postfix()
             {
