@@ -409,8 +409,8 @@ namespace Transmog
                 return backItem;
             }
 
-            var shieldToShow = left ? lastEquippedShield : lastEquippedWeapon;
-            if (shieldToShow is null)
+            var itemToShow = left ? lastEquippedShield : lastEquippedWeapon;
+            if (itemToShow is null)
             {
                 return null;
             }
@@ -418,7 +418,7 @@ namespace Transmog
             var inventory = player.GetInventory();
             // The remembered item was dropped or moved out of the inventory, so it is forgotten
             // and not shown again.
-            if (!inventory.ContainsItem(shieldToShow))
+            if (!inventory.ContainsItem(itemToShow))
             {
                 if (left)
                 {
@@ -445,9 +445,9 @@ namespace Transmog
                 // branch. The weapon is kept off the back when the left back slot already shows a
                 // weapon other than a torch, when a one-handed weapon is in the right hand, when a
                 // shield is in hand, or when NeverHideAlsoAppliesToWeapons is off.
-                var leftShield = GetBackItem(true);
+                var leftBackItem = GetBackItem(true);
                 if (!Configs.NeverHideAlsoAppliesToWeapons.Value ||
-                    (leftShield != null && leftShield.m_shared.m_itemType != ItemDrop.ItemData.ItemType.Torch && leftShield.IsWeapon()) ||
+                    (leftBackItem != null && leftBackItem.m_shared.m_itemType != ItemDrop.ItemData.ItemType.Torch && leftBackItem.IsWeapon()) ||
                     player.m_rightItem is { m_shared: { m_itemType: ItemDrop.ItemData.ItemType.OneHandedWeapon } } ||
                     player.m_leftItem is { m_shared: { m_itemType: ItemDrop.ItemData.ItemType.Shield } })
                 {
@@ -455,7 +455,7 @@ namespace Transmog
                 }
             }
 
-            return shieldToShow;
+            return itemToShow;
         }
 
         /// <summary>
