@@ -137,10 +137,10 @@ namespace Transmog
                 GameObject itemObject = ZNetScene.instance.GetPrefab(itemHash);
                 if (itemObject != null)
                 {
-                    ItemDrop itemData = itemObject.GetComponent<ItemDrop>();
-                    if (itemData != null)
+                    ItemDrop itemDrop = itemObject.GetComponent<ItemDrop>();
+                    if (itemDrop != null)
                     {
-                        Sprite[] icons = itemData.m_itemData.m_shared.m_icons;
+                        Sprite[] icons = itemDrop.m_itemData.m_shared.m_icons;
 
                         if (icons.Length > 0)
                         {
@@ -159,28 +159,28 @@ namespace Transmog
 
         private static Image CreateItemFrame(ItemCategory itemCategory, Sprite sprite, Transform parent, Vector2 anchorMin, Vector2 anchorMax, Vector2 pivot, Vector2 position, Color color, float width, float height)
         {
-            GameObject image = new GameObject("Image", typeof(RectTransform), typeof(Image));
-            RectTransform imageRectTransform = image.GetComponent<RectTransform>();
+            GameObject imageObj = new GameObject("Image", typeof(RectTransform), typeof(Image));
+            RectTransform imageRectTransform = imageObj.GetComponent<RectTransform>();
             imageRectTransform.anchorMin = anchorMin;
             imageRectTransform.anchorMax = anchorMax;
             imageRectTransform.pivot = pivot;
             imageRectTransform.SetSizeWithCurrentAnchors(RectTransform.Axis.Horizontal, width);
             imageRectTransform.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, height);
 
-            Image imageImage = image.GetComponent<Image>();
-            imageImage.sprite = sprite;
-            imageImage.color = color;
+            Image image = imageObj.GetComponent<Image>();
+            image.sprite = sprite;
+            image.color = color;
 
-            Button itemButton = image.AddComponent<Button>();
+            Button itemButton = imageObj.AddComponent<Button>();
             itemButton.onClick.AddListener(() => ResetItem(itemCategory));
 
             // The frame is parented to Panel, not to the parent argument, so Panel must already
             // exist when this is called.
-            image.transform.SetParent(Panel.transform, false);
+            imageObj.transform.SetParent(Panel.transform, false);
             // The position is applied after parenting so it is measured against the panel's
             // anchors.
             imageRectTransform.anchoredPosition = position;
-            return imageImage;
+            return image;
         }
 
         private static void BuildMenu()
@@ -252,7 +252,7 @@ namespace Transmog
             RectTransform instructionsObjRectTransform = instructionsObj.GetComponent<RectTransform>();
             instructionsObjRectTransform.pivot = new Vector2(0f, 1f);
 
-            GameObject closeButton = GUIManager.Instance.CreateButton(
+            GameObject closeButtonObj = GUIManager.Instance.CreateButton(
                 text: "X",
                 parent: Panel.transform,
                 anchorMin: new Vector2(1f, 1f),
@@ -261,8 +261,8 @@ namespace Transmog
                 width: 40f,
                 height: 40f);
 
-            Button closeButtonButton = closeButton.GetComponent<Button>();
-            closeButtonButton.onClick.AddListener(CloseMenu);
+            Button closeButton = closeButtonObj.GetComponent<Button>();
+            closeButton.onClick.AddListener(CloseMenu);
 
             float imageWidth = 64f;
             float imageHeight = 64f;
