@@ -95,7 +95,7 @@ namespace Transmog
     /// Rebuilds the panel so a new anchor or position takes effect, then reopens it if it was open,
     /// because rebuilding alone would leave an open panel closed.
     /// </summary>
-    private static void PanelSettingsChanged(System.Object sender, EventArgs e)
+    private static void PanelSettingsChanged(object sender, EventArgs e)
     {
       // Read before Awake runs, since Awake recreates the panel and its active state would be
       // lost.
